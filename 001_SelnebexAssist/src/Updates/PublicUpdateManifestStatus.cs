@@ -1,0 +1,8 @@
+namespace Selnebex.Assist.Updates;
+
+internal enum PublicUpdateManifestStatus
+{
+    Invalid,
+    Unavailable,
+    Available
+}
