@@ -24,7 +24,8 @@ internal static class PublicUpdateManifestParser
         try
         {
             // Strict JSON nested at most 8 levels deep. Any JsonException becomes Invalid in the
-            // catch below.
+            // catch below, and so does the InvalidOperationException that JsonElement throws for a
+            // value of another kind or a string that is not valid text.
             using var document = JsonDocument.Parse(json.ToArray(), new JsonDocumentOptions
             {
                 AllowTrailingCommas = false,
@@ -70,7 +71,7 @@ internal static class PublicUpdateManifestParser
                 downloadUri!);
             return PublicUpdateManifestStatus.Available;
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
             return PublicUpdateManifestStatus.Invalid;
         }
