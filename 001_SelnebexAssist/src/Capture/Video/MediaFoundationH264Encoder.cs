@@ -229,8 +229,9 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         }
         catch (COMException ex) when (ex.HResult == unchecked((int)0xC00D6D61))
         {
-            // For this one result the header is re-read and output requested once more; a second
-            // failure propagates.
+            // On a stream change the new output type is set and the header re-read, then output is
+            // requested once more; a second failure propagates.
+            MfNative.ResetOutputType(_encoder!);
             RefreshSequenceHeader();
             return MfNative.Output(_encoder!, capacity);
         }

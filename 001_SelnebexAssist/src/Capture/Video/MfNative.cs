@@ -58,6 +58,8 @@ internal static class MfNative
     private delegate int SetLong(nint self, long value);
     private delegate int GetPointer(nint self, out nint value);
     private delegate int SetPointer(nint self, nint value);
+    /// <summary>IMFTransform::GetOutputAvailableType (slot 14).</summary>
+    private delegate int GetAvailableType(nint self, uint stream, uint index, out nint type);
 
     [DllImport("mfplat.dll")]
     public static extern int MFStartup(uint version, uint flags);
@@ -127,6 +129,14 @@ internal static class MfNative
     /// <summary>IMFTransform::SetOutputType (slot 16) or SetInputType (slot 15) of stream 0.</summary>
     public static void SetType(MfObject transform, MfObject type, bool output) =>
         Check(transform.Method<StreamCall>(output ? 16 : 15).Invoke(transform.Pointer, 0, type.Pointer, 0));
+
+    /// <summary>Sets the first available output type (slot 14) of stream 0 as its output type.</summary>
+    public static void ResetOutputType(MfObject transform)
+    {
+        Check(transform.Method<GetAvailableType>(14).Invoke(transform.Pointer, 0, 0, out var pointer));
+        using var type = new MfObject(pointer);
+        SetType(transform, type, true);
+    }
 
     /// <summary>IMFTransform::ProcessMessage (slot 23) with no parameter.</summary>
     public static void Message(MfObject transform, int message) =>
