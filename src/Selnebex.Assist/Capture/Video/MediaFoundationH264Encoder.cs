@@ -49,8 +49,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             MfNative.Check(MfNative.MFStartup(0x20070, 0));
             _started = true;
             _encoder = MfNative.Activate(MfNative.H264EncoderId);
-            var codecApi = MfNative.CodecApiId;
-            MfNative.Check(Marshal.QueryInterface(_encoder.Pointer, in codecApi, out var codecPointer));
+            MfNative.Check(Marshal.QueryInterface(_encoder.Pointer, in MfNative.CodecApiId, out var codecPointer));
             _codec = new MfObject(codecPointer);
             SetCodec("9c27891a-ed7a-40e1-88e8-b22727a024ee", MfNative.Variant.Boolean(true));
             SetCodec("8d390aac-dc5c-4200-b57f-814d04babab2", MfNative.Variant.Number(0));
@@ -121,10 +120,8 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             using var source = MfNative.CreateSample(checked(_stride * _height), 15);
             using (var memory = MfNative.ContiguousBuffer(source))
             {
-                nint target;
-                uint targetMax, ignoredCurrent;
                 MfNative.Check(memory.Method<MfNative.LockBuffer>(3).Invoke(
-                    memory.Pointer, out target, out targetMax, out ignoredCurrent));
+                    memory.Pointer, out var target, out _, out _));
                 try
                 {
                     // LockBits converts to 32bpp ARGB when needed; MFCopyImage uses both strides,
@@ -134,7 +131,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
                     try
                     {
                         MfNative.Check(MfNative.MFCopyImage(target, _stride, data.Scan0, data.Stride,
-                            (uint)(_width * 4), (uint)_height));
+                            (uint)_stride, (uint)_height));
                     }
                     finally
                     {
@@ -152,12 +149,12 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             MfNative.Input(_converter!, source);
             // NV12 needs 1.5 bytes per pixel, and two leave spare room: 1920×1080 needs 3_110_400
             // bytes and gets 4_147_200.
-            using var argb = MfNative.Output(_converter!, checked(_width * _height * 2)) ??
+            using var nv12 = MfNative.Output(_converter!, checked(_width * _height * 2)) ??
                 throw new InvalidOperationException("La conversion vidéo n'a pas produit d'image.");
-            MfNative.SetTime(argb, timestampUs, _fps);
+            MfNative.SetTime(nv12, timestampUs, _fps);
             // Set before the input so that it applies to this frame.
             if (forceKeyFrame) SetCodec("398c1b98-8353-475a-9ef2-8f265d260345", MfNative.Variant.Number(1));
-            MfNative.Input(_encoder!, argb);
+            MfNative.Input(_encoder!, nv12);
             using var output = ReadOutput();
             if (output is null)
             {
@@ -171,10 +168,8 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             // 333_333 → 33_333.
             MfNative.Check(output.Method<MfNative.GetLong>(35).Invoke(output.Pointer, out var pts));
             using var encoded = MfNative.ContiguousBuffer(output);
-            nint ptr;
-            uint max, current;
             MfNative.Check(encoded.Method<MfNative.LockBuffer>(3).Invoke(
-                encoded.Pointer, out ptr, out max, out current));
+                encoded.Pointer, out var ptr, out _, out var current));
             byte[] bytes;
             try
             {
@@ -239,14 +234,11 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
 
     private void RefreshSequenceHeader()
     {
-        nint pointer;
         MfNative.Check(_encoder!.Method<MfNative.GetMediaType>(18)
-            .Invoke(_encoder.Pointer, 0, out pointer));
+            .Invoke(_encoder.Pointer, 0, out var pointer));
         using var type = new MfObject(pointer);
-        nint blob;
-        uint length;
         if (type.Method<MfNative.GetBlob>(16)
-                .Invoke(type.Pointer, MfNative.SequenceHeader, out blob, out length) < 0) return;
+                .Invoke(type.Pointer, MfNative.SequenceHeader, out var blob, out var length) < 0) return;
         try
         {
             // Accepted header lengths are 1 to 65536 bytes; the blob is freed even when this check
@@ -265,9 +257,8 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
 
     private void SetCodec(string id, MfNative.Variant value)
     {
-        var call = new Guid(id);
         MfNative.Check(_codec!.Method<MfNative.SetCodecValue>(9)
-            .Invoke(_codec.Pointer, in call, in value));
+            .Invoke(_codec.Pointer, new Guid(id), in value));
     }
 
     public void Dispose()
