@@ -14,8 +14,8 @@ internal sealed class SharingBannerForm : Form
     private readonly Label _status;
     private readonly Button _stopButton;
     private readonly Action _stop;
-    // Set when the owning session tears the banner down, so that close is not treated as a stop request.
     private bool _controlActive;
+    // Set when the owning session tears the banner down, so that close is not treated as a stop request.
     private bool _sessionClose;
     public SharingBannerForm(Action stop)
     {
