@@ -1,6 +1,6 @@
 namespace Selnebex.Assist.Capture;
 
-/// <summary>Fenêtre d'une seconde des coûts capture, encodage et transmission.</summary>
+/// <summary>Fenêtre d'au moins deux secondes des coûts capture, encodage et transmission.</summary>
 internal sealed class VideoPerformanceWindow
 {
     private TimeSpan? _startedAt;
@@ -58,7 +58,7 @@ internal sealed class VideoPerformanceWindow
     }
 }
 
-/// <summary>Mesures de performances vidéo de la dernière seconde.</summary>
+/// <summary>Mesures de performances vidéo de la dernière fenêtre.</summary>
 internal sealed record VideoPerformanceSnapshot(
     double CaptureMs,
     double EncodeMs,
